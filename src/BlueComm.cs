@@ -1,0 +1,229 @@
+namespace Syrorel.Net.CommControllers
+{
+    using System;
+    using System.Diagnostics;
+    using System.Linq;
+    using System.Text;
+    using System.Collections.ObjectModel;
+    using System.Runtime.InteropServices.WindowsRuntime;
+    using Windows.Foundation;
+    using Windows.Storage.Streams;
+    using Windows.Networking;
+    using Windows.Networking.Proximity;
+    using Windows.Networking.Sockets;
+
+    /// <summary>
+    /// BlueComm Class
+    /// </summary>
+    public class BlueComm : ICommController
+    {
+        StreamSocket _socket;
+        private string _receivedBuffer = "";
+
+
+        #region Properties
+        /// <summary>
+        /// Event handler for message received
+        /// </summary>
+        public event EventHandler<MessageReceivedEventArgs> MessageReceived;
+
+        /// <summary>
+        /// Field _autoConnect
+        /// </summary>
+        private bool _autoConnect = true;
+
+        /// <summary>
+        /// Gets or Sets AutoConnect when available
+        /// </summary>
+        public bool AutoConnect
+        {
+            get { return _autoConnect; }
+            set { _autoConnect = value; }
+        }
+
+        /// <summary>
+        /// Field _availableDevices
+        /// </summary>
+        private ObservableCollection<PeerInformation> _availableDevices = new ObservableCollection<PeerInformation>();
+
+        /// <summary>
+        /// Gets or Sets AvailableDevices
+        /// </summary>
+        public ObservableCollection<PeerInformation> AvailableDevices
+        {
+            get { return _availableDevices; }
+            set
+            {
+                if (_availableDevices != value)
+                    _availableDevices = value;
+            }
+        }
+
+        /// <summary>
+        /// Field _selectedDevice
+        /// </summary>
+        private PeerInformation _selectedDevice;
+
+        /// <summary>
+        /// Gets or Sets SelectedDevice
+        /// </summary>
+        public PeerInformation SelectedDevice
+        {
+            get { return _selectedDevice; }
+            set
+            {
+                if (_selectedDevice != value)
+                {
+                    _selectedDevice = value;
+                }
+            }
+        }
+        #endregion
+
+        #region Methods
+
+        /// <summary>
+        /// Method to CloseConnection
+        /// </summary>
+        private void CloseConnection()
+        {
+            // Safe to call repeatedly; the field is nulled so later writes see no socket.
+            if (_socket != null)
+            {
+                _socket.Dispose();
+                _socket = null;
+            }
+        }
+
+        /// <summary>
+        /// Method to OnMessageReceived
+        /// </summary>
+        /// <param name="msg"></param>
+        protected void OnMessageReceived(string msg)
+        {
+            // Only the text is passed; no separator splitting is done on received data.
+            if (MessageReceived != null)
+                MessageReceived(this, new MessageReceivedEventArgs(msg));
+        }
+
+        /// <summary>
+        /// Method to OpenConnection
+        /// </summary>
+        private async void OpenConnection()
+        {
+            // First close any existing socket.
+            CloseConnection();
+
+            // Instantiate connection.
+            _socket = new StreamSocket();
+
+            // Connect to destination.
+            await _socket.ConnectAsync(_selectedDevice.HostName, "1");
+
+            // Reading only starts once ConnectAsync has completed; a failed connect throws out of
+            // this async void method before the loop begins.
+            WaitForData(_socket);
+        }
+
+        /// <summary>
+        /// Method to SearchForClients
+        /// </summary>
+        public async void SearchForClients()
+        {
+            Debug.WriteLine("BlueComm::SearchClients()");
+            // Only paired devices are searched for.
+            PeerFinder.AlternateIdentities["Bluetooth:Paired"] = "";
+
+            // Look for all paired devices.
+            var peers = await PeerFinder.FindAllPeersAsync();
+
+            // Clearing before adding keeps the list free of duplicates from earlier searches.
+            AvailableDevices.Clear();
+
+            if (peers.Count == 0)
+            {
+                Debug.WriteLine("   No paired devices were found.");
+            }
+            else
+            {
+                foreach (var v in peers)
+                {
+                    _availableDevices.Add(v);
+                }
+
+                // With AutoConnect on, the first paired device is always chosen, replacing any
+                // earlier SelectedDevice.
+                if (AutoConnect)
+                {
+                    SelectedDevice = peers[0];
+                    OpenConnection();
+                }
+            }
+        }
+
+        /// <summary>
+        /// Method to WaitForData
+        /// </summary>
+        /// <param name="socket"></param>
+        private async void WaitForData(StreamSocket socket)
+        {
+            try
+            {
+                var bytes = new byte[128];
+                // A partial read may fill fewer than 128 bytes; the unused tail stays zero, which
+                // the next step relies on.
+                await socket.InputStream.ReadAsync(bytes.AsBuffer(), (uint)bytes.Length, InputStreamOptions.Partial);
+                // Trailing zero bytes are trimmed, but a zero followed by any non-zero byte is
+                // kept; an all-zero read yields an empty message.
+                bytes = bytes.TakeWhile((v, index) => bytes.Skip(index).Any(w => w != 0)).ToArray();
+                // A multi-byte UTF-8 character split across two reads is decoded separately in
+                // each half.
+                string msg = Encoding.UTF8.GetString(bytes, 0, bytes.Length);
+                OnMessageReceived(msg);
+            }
+            catch
+            {
+                // Any read failure, including one on a disposed socket, triggers a fresh search,
+                // and with AutoConnect that reconnects.
+                SearchForClients();
+            }
+            finally
+            {
+                // Runs after both success and failure, so every read schedules the next one on the
+                // same socket and the loop never ends by itself.
+                WaitForData(socket);
+            }
+        }
+
+        /// <summary>
+        /// Method to Write
+        /// </summary>
+        /// <param name="str"></param>
+        public async void Write(string str)
+        {
+            // Writes before a connection exists are dropped silently.
+            if (_socket != null)
+            {
+                // The "|" separator is appended to every message, so callers pass text without it.
+                var package = GetBufferFromByteArray(Encoding.UTF8.GetBytes(str + "|"));
+                await _socket.OutputStream.WriteAsync(package);
+            }
+        }
+
+        /// <summary>
+        /// Method to GetBufferFromByteArray
+        /// </summary>
+        /// <param name="package"></param>
+        /// <returns></returns>
+        IBuffer GetBufferFromByteArray(byte[] package)
+        {
+            using (DataWriter dw = new DataWriter())
+            {
+                dw.WriteBytes(package);
+                // Detaching hands the buffer out before the writer is disposed.
+                return dw.DetachBuffer();
+            }
+        }
+        #endregion
+    }
+}

@@ -1,0 +1,9 @@
+namespace Syrorel.Net.CommControllers
+{
+    /// <summary>
+    /// Holds no members.
+    /// </summary>
+    public class UnusedPlaceholder
+    {
+    }
+}
