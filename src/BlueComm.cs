@@ -87,11 +87,13 @@ namespace Syrorel.Net.CommControllers
         /// </summary>
         private void CloseConnection()
         {
-            // Safe to call repeatedly; the field is nulled so later writes see no socket.
+            // Safe to call repeatedly; the field is nulled before the socket is disposed, so later writes see no
+            // socket and the read failing on the old socket sees that BlueComm closed it.
             if (_socket != null)
             {
-                _socket.Dispose();
+                var socket = _socket;
                 _socket = null;
+                socket.Dispose();
             }
         }
 
@@ -180,18 +182,15 @@ namespace Syrorel.Net.CommControllers
                 // each half.
                 string msg = Encoding.UTF8.GetString(bytes, 0, bytes.Length);
                 OnMessageReceived(msg);
+                // Only a successful read schedules the next one on the same socket.
+                WaitForData(socket);
             }
             catch
             {
-                // Any read failure, including one on a disposed socket, triggers a fresh search,
-                // and with AutoConnect that reconnects.
-                SearchForClients();
-            }
-            finally
-            {
-                // Runs after both success and failure, so every read schedules the next one on the
-                // same socket and the loop never ends by itself.
-                WaitForData(socket);
+                // A read failure ends this socket's loop; unless BlueComm closed the socket itself, it
+                // triggers a fresh search, and with AutoConnect that reconnects.
+                if (socket == _socket)
+                    SearchForClients();
             }
         }
 
