@@ -2,6 +2,7 @@ namespace Syrorel.Net.CommControllers
 {
     using System;
     using System.Diagnostics;
+    using System.IO;
     using System.Linq;
     using System.Text;
     using System.Collections.ObjectModel;
@@ -19,6 +20,7 @@ namespace Syrorel.Net.CommControllers
     {
         StreamSocket _socket;
         private string _receivedBuffer = "";
+        private readonly Decoder _decoder = Encoding.UTF8.GetDecoder();
 
 
         #region Properties
@@ -117,14 +119,25 @@ namespace Syrorel.Net.CommControllers
             CloseConnection();
 
             // Instantiate connection.
-            _socket = new StreamSocket();
+            var socket = _socket = new StreamSocket();
+            _decoder.Reset();
 
-            // Connect to destination.
-            await _socket.ConnectAsync(_selectedDevice.HostName, "1");
+            try
+            {
+                // Connect to destination.
+                await socket.ConnectAsync(_selectedDevice.HostName, "1");
+            }
+            catch
+            {
+                // A device that is off or out of range leaves BlueComm unconnected, unless a later
+                // connection has already replaced this socket.
+                if (socket == _socket)
+                    CloseConnection();
+                return;
+            }
 
-            // Reading only starts once ConnectAsync has completed; a failed connect throws out of
-            // this async void method before the loop begins.
-            WaitForData(_socket);
+            // Reading only starts once ConnectAsync has completed.
+            WaitForData(socket);
         }
 
         /// <summary>
@@ -172,15 +185,16 @@ namespace Syrorel.Net.CommControllers
             try
             {
                 var bytes = new byte[128];
-                // A partial read may fill fewer than 128 bytes; the unused tail stays zero, which
-                // the next step relies on.
-                await socket.InputStream.ReadAsync(bytes.AsBuffer(), (uint)bytes.Length, InputStreamOptions.Partial);
-                // Trailing zero bytes are trimmed, but a zero followed by any non-zero byte is
-                // kept; an all-zero read yields an empty message.
-                bytes = bytes.TakeWhile((v, index) => bytes.Skip(index).Any(w => w != 0)).ToArray();
-                // A multi-byte UTF-8 character split across two reads is decoded separately in
-                // each half.
-                string msg = Encoding.UTF8.GetString(bytes, 0, bytes.Length);
+                // A partial read may fill fewer than 128 bytes; the returned buffer holds just the bytes read.
+                bytes = (await socket.InputStream.ReadAsync(bytes.AsBuffer(), (uint)bytes.Length, InputStreamOptions.Partial)).ToArray();
+                // No bytes means the device closed the link, which ends the loop as a failed read does.
+                if (bytes.Length == 0)
+                    throw new EndOfStreamException();
+                // The decoder keeps the start of a multi-byte UTF-8 character split across two reads
+                // until the rest arrives.
+                var chars = new char[_decoder.GetCharCount(bytes, 0, bytes.Length)];
+                _decoder.GetChars(bytes, 0, bytes.Length, chars, 0);
+                string msg = new string(chars);
                 OnMessageReceived(msg);
                 // Only a successful read schedules the next one on the same socket.
                 WaitForData(socket);
@@ -205,7 +219,15 @@ namespace Syrorel.Net.CommControllers
             {
                 // The "|" separator is appended to every message, so callers pass text without it.
                 var package = GetBufferFromByteArray(Encoding.UTF8.GetBytes(str + "|"));
-                await _socket.OutputStream.WriteAsync(package);
+                try
+                {
+                    await _socket.OutputStream.WriteAsync(package);
+                }
+                catch
+                {
+                    // A write on a link that is not yet connected or has dropped is lost as well; the
+                    // read loop handles the lost link.
+                }
             }
         }
 

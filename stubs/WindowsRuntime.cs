@@ -180,5 +180,13 @@ namespace System.Runtime.InteropServices.WindowsRuntime
         {
             return new ArrayBuffer(source);
         }
+
+        /// <summary>
+        /// Copies the bytes that the buffer holds.
+        /// </summary>
+        public static byte[] ToArray(this IBuffer source)
+        {
+            return source.Bytes[..];
+        }
     }
 }

@@ -16,7 +16,8 @@ namespace Syrorel.Net.CommControllers.Tests
     public class BlueCommTests : IDisposable
     {
         /// <summary>
-        /// Links stay open until the tests end, as BlueComm reads a link that the device closed as endless empty messages.
+        /// Links stay open until the tests end, as BlueComm reconnects when the device closes a link, and by then the
+        /// paired devices name a later test's device.
         /// </summary>
         private static readonly List<TcpClient> _links = new List<TcpClient>();
 
@@ -54,7 +55,10 @@ namespace Syrorel.Net.CommControllers.Tests
         private async Task SendAndReceive(TcpClient link, string text)
         {
             await link.GetStream().WriteAsync(Encoding.UTF8.GetBytes(text));
-            Assert.Equal(text, await _messages.Reader.ReadAsync().AsTask().WaitAsync(TimeSpan.FromSeconds(5)));
+            var received = "";
+            while (received.Length < text.Length)
+                received += await _messages.Reader.ReadAsync().AsTask().WaitAsync(TimeSpan.FromSeconds(5));
+            Assert.Equal(text, received);
         }
 
         [Fact]
@@ -79,13 +83,14 @@ namespace Syrorel.Net.CommControllers.Tests
             _comm.SearchForClients();
             var link = await AcceptLink();
             await SendAndReceive(link, "hello");
+            await SendAndReceive(link, new string('a', 127) + "é");
 
             _comm.Write("LED ON");
             Assert.Equal("LED ON|", await Read(link));
         }
 
         [Fact]
-        public async Task ResetLinkReconnects()
+        public async Task ResetOrClosedLinkReconnects()
         {
             _comm.SearchForClients();
             var link = await AcceptLink();
@@ -93,6 +98,21 @@ namespace Syrorel.Net.CommControllers.Tests
             link.Client.Close(0);
             var next = await AcceptLink();
             await SendAndReceive(next, "again");
+            next.Client.Shutdown(SocketShutdown.Send);
+            await SendAndReceive(await AcceptLink(), "once more");
+        }
+
+        [Fact]
+        public async Task DeviceOffLeavesNoLink()
+        {
+            Environment.SetEnvironmentVariable("BLUETOOTH_PAIRED_DEVICES", "Lamp=127.0.0.1:1");
+            // Off the test's synchronization context, which keeps what async void methods throw, as in a program.
+            await Task.Run(() =>
+            {
+                _comm.SearchForClients();
+                _comm.Write("while connecting");
+            });
+            await Task.Delay(500);
         }
 
         [Fact]
