@@ -186,7 +186,8 @@ namespace Syrorel.Net.CommControllers
             {
                 var bytes = new byte[128];
                 // A partial read may fill fewer than 128 bytes; the returned buffer holds just the bytes read.
-                bytes = (await socket.InputStream.ReadAsync(bytes.AsBuffer(), (uint)bytes.Length, InputStreamOptions.Partial)).ToArray();
+                var buffer = await socket.InputStream.ReadAsync(bytes.AsBuffer(), (uint)bytes.Length, InputStreamOptions.Partial);
+                bytes = buffer.ToArray();
                 // No bytes means the device closed the link, which ends the loop as a failed read does.
                 if (bytes.Length == 0)
                     throw new EndOfStreamException();
