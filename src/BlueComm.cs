@@ -161,9 +161,9 @@ namespace Syrorel.Net.CommControllers
             }
             else
             {
-                foreach (var v in peers)
+                foreach (var peer in peers)
                 {
-                    _availableDevices.Add(v);
+                    _availableDevices.Add(peer);
                 }
 
                 // With AutoConnect on, the first paired device is always chosen, replacing any
